@@ -1,0 +1,39 @@
+using log4net;
+using Nancy;
+using System;
+using System.Data.SqlClient;
+using Cutils;
+using SecrectCore;
+
+
+namespace HCCAPI
+{
+    public class AppApiManager
+    {
+        internal static bool isApikeyValid(string connectionString, Modules.RequestHeaderInfo hi)
+        {
+            try
+            {
+                using (SqlConnection cnn = openConnection(connectionString))
+                {
+                    return (int)SqlStore.init(cnn, "p_isAppApikeyValid")
+                        .addParam("@appid", hi.appid)
+                        .addParam("@apikey", hi.apikey)
+                        .exec() == 1;
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return false;
+        }
+
+        private static SqlConnection openConnection(string connectionString)
+        {
+            SqlConnection cnn = new SqlConnection(connectionString);
+            cnn.Open();
+            return cnn;
+        }
+    }
+}
