@@ -2,7 +2,6 @@ using log4net;
 using log4net.Config;
 using Nancy;
 using Nancy.Bootstrapper;
-using Nancy.Conventions;
 using Nancy.Responses.Negotiation;
 
 using Nancy.TinyIoc;

@@ -5,7 +5,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Nancy;
 using Nancy.Extensions;
-using Nancy.ModelBinding;
 
 namespace HCCAPI.Modules
 {

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.Linq;
 using log4net;
 using Cutils;
-using HCCAPI.Models;
 
 
 namespace HCCAPI.Modules

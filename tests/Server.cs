@@ -1,0 +1,52 @@
+using System.IO;
+using System.Net;
+using System.Text;
+using System.Threading;
+
+namespace HCCAPI.Tests
+{
+    // Starts the program once, as Program and Startup join it, and calls it over HTTP on 127.0.0.1.
+    public static class Server
+    {
+        private const string Url = "http://127.0.0.1:18080/";
+
+        static Server()
+        {
+            new Thread(() => Program.Main(new[] { Url })) { IsBackground = true }.Start();
+            for (int i = 0; i < 100 && Call("GET", "dora").Item1 != 200; i++)
+            {
+                Thread.Sleep(100);
+            }
+        }
+
+        public static (int, string) Call(string method, string path, string body = null, params string[] headers)
+        {
+            var request = (HttpWebRequest)WebRequest.Create(Url + path);
+            request.Method = method;
+            for (int i = 0; i + 1 < headers.Length; i += 2)
+            {
+                request.Headers[headers[i]] = headers[i + 1];
+            }
+            try
+            {
+                if (body != null)
+                {
+                    byte[] bytes = Encoding.UTF8.GetBytes(body);
+                    request.GetRequestStream().Write(bytes, 0, bytes.Length);
+                }
+                using (var response = (HttpWebResponse)request.GetResponse())
+                {
+                    return ((int)response.StatusCode, new StreamReader(response.GetResponseStream()).ReadToEnd());
+                }
+            }
+            catch (WebException e) when (e.Response != null)
+            {
+                return ((int)((HttpWebResponse)e.Response).StatusCode, new StreamReader(e.Response.GetResponseStream()).ReadToEnd());
+            }
+            catch (WebException)
+            {
+                return (0, "");
+            }
+        }
+    }
+}
