@@ -33,6 +33,20 @@ namespace Cutils
         {
             return command.ExecuteScalar();
         }
+
+        // The rows of the procedure's result, each column name with its value (null for NULL).
+        public List<Dictionary<string, object>> query()
+        {
+            var rows = new List<Dictionary<string, object>>();
+            using (SqlDataReader reader = command.ExecuteReader())
+            {
+                while (reader.Read())
+                {
+                    rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, i => reader.IsDBNull(i) ? null : reader.GetValue(i)));
+                }
+            }
+            return rows;
+        }
     }
 
     public static class SQLUtils

@@ -1,7 +1,13 @@
+using System;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
+using Npgsql;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace HCCAPI.Tests
 {
@@ -17,6 +23,25 @@ namespace HCCAPI.Tests
             {
                 Thread.Sleep(100);
             }
+        }
+
+        // Runs SQL with the values as $1, $2, ... against the database behind the stand-in; gives the first value.
+        public static object Sql(string sql, params object[] values)
+        {
+            using (var connection = new NpgsqlConnection("Host=127.0.0.1;Username=hcc;Password=hcc;Database=hcc"))
+            {
+                connection.Open();
+                var command = new NpgsqlCommand(sql, connection);
+                command.Parameters.AddRange(values.Select(v => new NpgsqlParameter { Value = v ?? DBNull.Value }).ToArray());
+                return command.ExecuteScalar();
+            }
+        }
+
+        public static int AddRequest(string sdt, string code = null, int? sectionId = null, int capdo = 1, string acccode = null,
+            DateTime? acceptedTime = null, DateTime? deadline = null, DateTime? callTime = null)
+        {
+            return (int)Sql("INSERT INTO request (sdt, code, section_id, capdo, acccode, accepted_time, deadline, call_time, status) " +
+                "VALUES ($1, $2, $3, $4, $5, $6, $7, $8, 'new') RETURNING id", sdt, code, sectionId, capdo, acccode, acceptedTime, deadline, callTime);
         }
 
         public static (int, string) Call(string method, string path, string body = null, params string[] headers)

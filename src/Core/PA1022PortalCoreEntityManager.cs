@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using log4net;
 
@@ -15,37 +14,45 @@ namespace PA1022.Core
 
         public List<Dictionary<string, object>> portal_latestAcceptedList()
         {
-            throw new NotImplementedException();
+            return DS1022.query("p_portal_latestAcceptedList");
         }
 
+        // Each section with its first segment of requests under "requests".
         public List<Dictionary<string, object>> portal_latestSections(ILog log)
         {
-            throw new NotImplementedException();
+            List<Dictionary<string, object>> sections = DS1022.query("p_portal_sections");
+            foreach (Dictionary<string, object> section in sections)
+            {
+                var requests = portal_sectionLoadMore((int)section["id"], 0);
+                section["requests"] = requests;
+                log.Debug(string.Format("section {0}: {1} requests", section["id"], requests.Count));
+            }
+            return sections;
         }
 
         public List<Dictionary<string, object>> portal_sectionLoadMore(int sectionId, int segment)
         {
-            throw new NotImplementedException();
+            return DS1022.query("p_portal_sectionLoadMore", "@section_id", sectionId, "@segment", segment);
         }
 
         public List<Dictionary<string, object>> portal_searchRequestByPhoneAndCode(string sdt, string code)
         {
-            throw new NotImplementedException();
+            return DS1022.query("p_portal_searchRequestByPhoneAndCode", "@sdt", sdt, "@code", code);
         }
 
         public List<Dictionary<string, object>> requests_getListMissAudio()
         {
-            throw new NotImplementedException();
+            return DS1022.query("p_requests_getListMissAudio");
         }
 
         public int requests_uploadAudio(string requestId, string filePath, string fileName, string uploaderId, int fileSize)
         {
-            throw new NotImplementedException();
+            return DS1022.addAudioInfoAndBinding(requestId, filePath, fileName, fileSize, null, null, null, null, null, null, uploaderId);
         }
 
         public List<Dictionary<string, object>> requests_getList_Overdue(int capdo)
         {
-            throw new NotImplementedException();
+            return DS1022.query("p_requests_getList_Overdue", "@capdo", capdo);
         }
     }
 }
