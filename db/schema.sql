@@ -71,3 +71,22 @@ CREATE OR REPLACE FUNCTION p_audio_uploadLatest(file_path text, file_name text, 
 
 CREATE OR REPLACE FUNCTION p_request_getAudioFileInfo(request_id int) RETURNS SETOF audio_file LANGUAGE sql AS $$
     SELECT * FROM audio_file a WHERE a.request_id = $1 ORDER BY a.record_time, a.id $$;
+
+CREATE OR REPLACE FUNCTION p_requests_countAllByStatus() RETURNS TABLE (status text, count int) LANGUAGE sql AS $$
+    SELECT r.status, count(*)::int FROM request r GROUP BY r.status ORDER BY r.status $$;
+
+-- the requests of that level handled by that account
+CREATE OR REPLACE FUNCTION p_requests_xulycapdo(capdo int, acccode text) RETURNS SETOF request LANGUAGE sql AS $$
+    SELECT * FROM request r WHERE r.capdo = $1 AND r.acccode = $2 ORDER BY r.id $$;
+
+CREATE OR REPLACE FUNCTION p_app_setup(appid text, apikey text) RETURNS int LANGUAGE sql AS $$
+    INSERT INTO app VALUES ($1, $2) ON CONFLICT (appid) DO UPDATE SET apikey = EXCLUDED.apikey;
+    SELECT 1 $$;
+
+CREATE OR REPLACE FUNCTION p_dvhc_listHuyenPhuong() RETURNS TABLE (huyen text, phuong text) LANGUAGE sql AS $$
+    SELECT d.huyen, d.phuong FROM dvhc d ORDER BY d.huyen, d.phuong $$;
+
+-- 1 when the user's password was set, 0 when there is no such user
+CREATE OR REPLACE FUNCTION p_user_resetPassword(id int, password text) RETURNS int LANGUAGE sql AS $$
+    WITH updated AS (UPDATE users u SET password = $2 WHERE u.id = $1 RETURNING 1)
+    SELECT count(*)::int FROM updated $$;

@@ -29,6 +29,18 @@ namespace HCCAPI
             return false;
         }
 
+        // Stores the app's apikey, or replaces the one stored.
+        internal static void setupAppApikey(string connectionString, string appid, string apikey)
+        {
+            using (SqlConnection cnn = openConnection(connectionString))
+            {
+                SqlStore.init(cnn, "p_app_setup")
+                    .addParam("@appid", appid)
+                    .addParam("@apikey", apikey)
+                    .exec();
+            }
+        }
+
         private static SqlConnection openConnection(string connectionString)
         {
             SqlConnection cnn = new SqlConnection(connectionString);

@@ -327,7 +327,17 @@ namespace Microsoft.Owin.Hosting
                     try
                     {
                         HttpListenerContext context = listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(_ => app.Handler(context));
+                        ThreadPool.QueueUserWorkItem(_ =>
+                        {
+                            try
+                            {
+                                app.Handler(context);
+                            }
+                            catch (Exception)
+                            {
+                                // the client went away, or the listener answered it already
+                            }
+                        });
                     }
                     catch (Exception)
                     {

@@ -54,5 +54,20 @@ namespace PA1022.Core
         {
             return DS1022.query("p_requests_getList_Overdue", "@capdo", capdo);
         }
+
+        public List<Dictionary<string, object>> requests_countAllByStatus()
+        {
+            return DS1022.query("p_requests_countAllByStatus");
+        }
+
+        public List<Dictionary<string, object>> requests_xulycapdo(int capdo, string acccode)
+        {
+            return DS1022.query("p_requests_xulycapdo", "@capdo", capdo, "@acccode", acccode);
+        }
+
+        public List<Dictionary<string, object>> dvhc_listHuyenPhuong()
+        {
+            return DS1022.query("p_dvhc_listHuyenPhuong");
+        }
     }
 }

@@ -24,6 +24,8 @@ namespace HCCAPI.Modules
                 try
                 {
                     var decodedData = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, string>>(data);
+                    AppApiManager.setupAppApikey(CONNSTR, appid, decodedData["apikey"]);
+                    return new d<int>(1);
                 }
                 catch(Exception)
                 {
@@ -34,7 +36,7 @@ namespace HCCAPI.Modules
 
             Get["1022/api/v1/list/huyen_phuong"] = x =>
             {
-                return new { };
+                return CoreEntMgr.dvhc_listHuyenPhuong();
             };
 
         }

@@ -30,7 +30,13 @@ namespace HCCAPI.Modules
                 {
                     RequestHeaderInfo requesthInfo = RequestHeaderInfo.fromRequest(this.Request);
                     bool isApikeyValid = AppApiManager.isApikeyValid(BaseModule.CONNSTR, requesthInfo);
-                    return null;
+                    if (!isApikeyValid)
+                    {
+                        return HttpStatusCode.Unauthorized;
+                    }
+                    Response response = JsonConvert.SerializeObject(CoreEntMgr.requests_countAllByStatus());
+                    response.ContentType = "application/json; charset=utf-8";
+                    return response;
                 }
                 catch (Exception e)
                 {
@@ -49,11 +55,13 @@ namespace HCCAPI.Modules
                         int capdo = Int32.Parse("" + x.capdo);
                         string acccode = "" + x.acccode;
 
-                        return null;
+                        Response response = JsonConvert.SerializeObject(CoreEntMgr.requests_xulycapdo(capdo, acccode));
+                        response.ContentType = "application/json; charset=utf-8";
+                        return response;
                     
                     } else
                     {
-                        return null;
+                        return HttpStatusCode.Unauthorized;
 
                     }
                     

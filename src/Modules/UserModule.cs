@@ -35,7 +35,11 @@ namespace HCCAPI.Modules
                         }
                         using (SqlConnection conn = new SqlConnection(CONNSTR))
                         {
-                            return false;
+                            conn.Open();
+                            return (int)SqlStore.init(conn, "p_user_resetPassword")
+                                .addParam("@id", user_id)
+                                .addParam("@password", snewpass)
+                                .exec() == 1;
                         }
                     }//end apikey
                     return null;
