@@ -11,7 +11,7 @@ su postgres -c "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname = 'hcc'\"" 
     su postgres -c "psql -qc 'CREATE DATABASE hcc OWNER hcc'"
 PGPASSWORD=hcc PGOPTIONS=--client-min-messages=warning psql -q -h 127.0.0.1 -U hcc -d hcc -v ON_ERROR_STOP=1 -f db/schema.sql
 if ! (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null; then
-    dotnet build -v q stubs/SqlServer >/dev/null
+    dotnet build -v q -nologo stubs/SqlServer
     nohup mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe >/tmp/hccapi-sqlserver.log 2>&1 &
     for i in $(seq 100); do (exec 3<>/dev/tcp/127.0.0.1/1433) 2>/dev/null && break; sleep 0.2; done
 fi
