@@ -305,7 +305,7 @@ namespace Microsoft.Owin.Hosting
     {
         private class AppBuilder : IAppBuilder
         {
-            internal Action<HttpListenerContext> Handler = context => { context.Response.StatusCode = 404; context.Response.Close(); };
+            internal Action<HttpListenerContext> Handler;
 
             public void Use(Action<HttpListenerContext> handler)
             {
