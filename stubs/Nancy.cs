@@ -154,11 +154,11 @@ namespace Nancy
                 Body = new RequestStream(httpRequest.InputStream),
                 UserHostAddress = httpRequest.RemoteEndPoint.Address.ToString()
             };
-            foreach (Type type in modules)
+            bool get = httpRequest.HttpMethod == "GET";
+            foreach (Type type in get || httpRequest.HttpMethod == "POST" ? modules : new Type[0])
             {
                 var module = (NancyModule)Activator.CreateInstance(type);
-                RouteBuilder builder = httpRequest.HttpMethod == "GET" ? module.Get : httpRequest.HttpMethod == "POST" ? module.Post : null;
-                foreach (var route in builder == null ? Enumerable.Empty<KeyValuePair<string, Func<dynamic, dynamic>>>() : builder.Routes)
+                foreach (var route in (get ? module.Get : module.Post).Routes)
                 {
                     var parameters = Match(route.Key, path);
                     if (parameters != null)
