@@ -59,10 +59,10 @@ namespace HCCAPI.Tests
             Server.AddRequest(tag, callTime: new DateTime(2031, 1, 3, 0, 5, 0));
             Server.Sql("INSERT INTO audio_file (request_id, file_path) VALUES ($1, $2)", withAudio, tag);
             Server.Sql("INSERT INTO phone_redirect VALUES ($1, $2, $3, $4)", withAudio, DateTime.Now, tag, "1022");
-            string all = Server.Call("GET", "v1/requests/phonecall/fdtd/20310101/20310102").Item2;
+            string all = Server.Call("GET", "v1/requests/phonecall/fdtd/20310101/20310102", null, "apikey", "dev-apikey").Item2;
             Assert.Equal(new[] { withAudio, without }, Ids(all));
             Assert.Equal("1022", (string)JArray.Parse(all).First(r => (int)r["id"] == withAudio)["redir"]["to_no"]);
-            Assert.Equal(new[] { without }, Ids(Server.Call("GET", "v1/requests/phonecall/fdtd/20310101/20310102", null, "miss_audio_only", "true").Item2));
+            Assert.Equal(new[] { without }, Ids(Server.Call("GET", "v1/requests/phonecall/fdtd/20310101/20310102", null, "apikey", "dev-apikey", "miss_audio_only", "true").Item2));
         }
 
         [Fact]
@@ -104,6 +104,21 @@ namespace HCCAPI.Tests
             string body = ",\"id\":\"1\",\"file_name\":\"a\",\"file_path\":\"a\",\"file_size\":\"1\",\"uploader_id\":\"1\",\"user_id\":\"1\"}";
             Assert.Equal(401, Server.Call("POST", route, "{\"apikey\":\"wrong\"" + body).Item1);
             Assert.Equal(401, Server.Call("POST", route, "{\"apikey\":null" + body).Item1);
+        }
+
+        [Theory]
+        [InlineData("GET", "v1/audio/checkandmatch")]
+        [InlineData("POST", "v1/audio/latest/batch")]
+        [InlineData("GET", "v2/audio/checkandmatch")]
+        [InlineData("POST", "v2/audio/latest/batch")]
+        [InlineData("POST", "v2/audio/binding")]
+        [InlineData("GET", "v2/audio/request/files/1")]
+        [InlineData("GET", "v1/requests/phonecall/fdtd/20310101/20310102")]
+        public void AMissingOrWrongHeaderApikeyIsRefused(string method, string route)
+        {
+            string body = method == "POST" ? "[]" : null;
+            Assert.Equal(401, Server.Call(method, route, body).Item1);
+            Assert.Equal(401, Server.Call(method, route, body, "apikey", "wrong").Item1);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace HCCAPI.Modules
                     return HttpStatusCode.BadRequest;
                 }
 
-                bool isValid = true;
+                bool isValid = apikey == APPAPI_APIKEY;
                 if (!isValid)
                 {
                     getLogger().Error("Invalid apikey: " + apikey);
@@ -60,7 +60,7 @@ namespace HCCAPI.Modules
                     return HttpStatusCode.BadRequest;
                 }
 
-                bool isValid = true;
+                bool isValid = apikey == APPAPI_APIKEY;
                 if (!isValid)
                 {
                     getLogger().Error("Invalid apikey: " + apikey);
@@ -137,7 +137,7 @@ namespace HCCAPI.Modules
                     return HttpStatusCode.BadRequest;
                 }
 
-                bool isValid = true;
+                bool isValid = apikey == APPAPI_APIKEY;
                 if (!isValid)
                 {
                     getLogger().Error("Invalid apikey: " + apikey);
@@ -217,7 +217,7 @@ namespace HCCAPI.Modules
                     return HttpStatusCode.BadRequest;
                 }
 
-                bool isValid = true;
+                bool isValid = apikey == APPAPI_APIKEY;
                 if (!isValid)
                 {
                     getLogger().Error("Invalid apikey: " + apikey);

@@ -195,7 +195,7 @@ namespace HCCAPI.Modules
                     return HttpStatusCode.BadRequest;
                 }
 
-                bool validApikey = true;
+                bool validApikey = apikey == BaseModule.APPAPI_APIKEY;
 
                 bool missAudio = getHeaderBoolParam(Request.Headers, "miss_audio_only", false);
 
