@@ -37,6 +37,13 @@ namespace HCCAPI.Tests
             Assert.Equal(2L, Server.Sql("SELECT count(*) FROM audio_file WHERE sdt = $1", tag));
         }
 
+        [Fact]
+        public void V2LatestBatchNamesAMalformedItemAndKeepsTheOthers()
+        {
+            Assert.Equal((200, "{\"status\":\"ok\",\"data\":[\"a\",\"20301231 -1\"]}"),
+                Call("POST", "v2/audio/latest/batch", "[" + File("a", "100000") + "," + File("b", "bad") + "]"));
+        }
+
         [Theory]
         [InlineData("v1")]
         [InlineData("v2")]
@@ -55,7 +62,7 @@ namespace HCCAPI.Tests
         {
             int id = Server.AddRequest(tag);
             Assert.Equal((200, "{\"status\":\"ok\",\"data\":[\"a\",\"b\"]}"),
-                Call("POST", "v2/audio/binding", "[" + File("a", "100000", "" + id) + "," + File("b", "090000", "" + id) + "," + File("c", "090000", "-1") + "]"));
+                Call("POST", "v2/audio/binding", "[" + File("a", "100000", "" + id) + "," + File("b", "090000", "" + id) + "," + File("c", "090000", "-1") + "," + File("d", "bad", "" + id) + "]"));
             Assert.Equal(new[] { "b.wav", "a.wav" }, Files(id));
         }
     }

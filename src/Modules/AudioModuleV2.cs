@@ -1,3 +1,4 @@
+using Cutils;
 using Nancy;
 using Nancy.Extensions;
 using Newtonsoft.Json;
@@ -104,8 +105,8 @@ namespace HCCAPI.Modules
                         }
                         catch (Exception e)
                         {
-                            int date = int.Parse(audiofile["date"]);
-                            int time = int.Parse(audiofile["time"]);
+                            int date = DictUtils.getInt(audiofile, "date", -1);
+                            int time = DictUtils.getInt(audiofile, "time", -1);
                             string idf = string.Format("{0} {1}", date, time);
                             fileInfoIDFailed.Add(idf);
                             getLogger().Error("Can not upload to db...", e);
@@ -184,8 +185,8 @@ namespace HCCAPI.Modules
                         }
                         catch (Exception e)
                         {
-                            int date = int.Parse(audiofile["date"]);
-                            int time = int.Parse(audiofile["time"]);
+                            int date = DictUtils.getInt(audiofile, "date", -1);
+                            int time = DictUtils.getInt(audiofile, "time", -1);
 
                             getLogger().Error("Can not upload <" + JsonConvert.SerializeObject(audiofile) + "> to db...", e);
                         }
