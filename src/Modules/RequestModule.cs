@@ -111,6 +111,10 @@ namespace HCCAPI.Modules
                 {
                     return true;
                 }
+                if (val == "0" || val == "false")
+                {
+                    return false;
+                }
             }
             catch (Exception)
             {
@@ -124,7 +128,7 @@ namespace HCCAPI.Modules
         {
             try
             {
-                return header[key].FirstOrDefault();
+                return header[key].FirstOrDefault() ?? defaultValue;
             }
             catch (Exception)
             {
