@@ -4,7 +4,8 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 pg_ctlcluster "$(ls /etc/postgresql | sort -n | tail -1)" main start >/dev/null 2>&1 || true
-until pg_isready -q -h 127.0.0.1; do sleep 0.5; done
+for i in $(seq 60); do pg_isready -q -h 127.0.0.1 && break; sleep 0.5; done
+pg_isready -q -h 127.0.0.1 || { tail -5 /var/log/postgresql/*.log; echo "PostgreSQL did not start" >&2; exit 1; }
 su postgres -c "psql -qtAc \"SELECT 1 FROM pg_roles WHERE rolname = 'hcc'\"" | grep -q 1 ||
     su postgres -c "psql -qc \"CREATE ROLE hcc LOGIN PASSWORD 'hcc'\""
 su postgres -c "psql -qtAc \"SELECT 1 FROM pg_database WHERE datname = 'hcc'\"" | grep -q 1 ||
