@@ -28,8 +28,8 @@ namespace HCCAPI.Modules
                 getLogger().Info("v1/requests/count/all");
                 try
                 {
-                    RequestHeaderInfo requesthInfo = RequestHeaderInfo.fromRequest(this.Request);
-                    bool isApikeyValid = AppApiManager.isApikeyValid(BaseModule.CONNSTR, requesthInfo);
+                    RequestHeaderInfo requestHeaderInfo = RequestHeaderInfo.fromRequest(this.Request);
+                    bool isApikeyValid = AppApiManager.isApikeyValid(BaseModule.CONNSTR, requestHeaderInfo);
                     if (!isApikeyValid)
                     {
                         return HttpStatusCode.Unauthorized;
@@ -48,8 +48,8 @@ namespace HCCAPI.Modules
             {
                 try
                 {
-                    RequestHeaderInfo requesthInfo = RequestHeaderInfo.fromRequest(this.Request);
-                    bool isApikeyValid = AppApiManager.isApikeyValid(BaseModule.CONNSTR, requesthInfo);
+                    RequestHeaderInfo requestHeaderInfo = RequestHeaderInfo.fromRequest(this.Request);
+                    bool isApikeyValid = AppApiManager.isApikeyValid(BaseModule.CONNSTR, requestHeaderInfo);
                     if (isApikeyValid)
                     {
                         int capdo = Int32.Parse("" + x.capdo);
@@ -116,9 +116,9 @@ namespace HCCAPI.Modules
                         getLogger().Info(secInfo);
                     }
 
-                    Response resposne = JsonConvert.SerializeObject(sections);
-                    resposne.ContentType = "application/json; charset=utf-8";
-                    return resposne;
+                    Response response = JsonConvert.SerializeObject(sections);
+                    response.ContentType = "application/json; charset=utf-8";
+                    return response;
                 }
                 catch (Exception e)
                 {
