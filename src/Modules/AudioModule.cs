@@ -70,9 +70,9 @@ namespace HCCAPI.Modules
                 
                 try
                 {
-                    string j = Request.Body.AsString();
-                    List<Dictionary<string, string>> audiofiles = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(j);
-                    List<string> fileInfoIDFailed = new List<string>();
+                    string rawbody = Request.Body.AsString();
+                    List<Dictionary<string, string>> audiofiles = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(rawbody);
+                    List<string> fileInfoIDSucceed = new List<string>();
                     foreach (Dictionary<string, string> audiofile in audiofiles)
                     {
                         try
@@ -91,11 +91,11 @@ namespace HCCAPI.Modules
                             string ymdhms = date + " " + time;
                             DateTime recordDT = DateTime.ParseExact(ymdhms, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture);
 
-                            bool r = CoreEntMgr.DS1022.uploadLatestAudio(fp, fn, fs, 
+                            bool stored = CoreEntMgr.DS1022.uploadLatestAudio(fp, fn, fs, 
                                 recordDT, lno, dno, sdt);
-                            if (r == true)
+                            if (stored == true)
                             {                                
-                                fileInfoIDFailed.Add(id);
+                                fileInfoIDSucceed.Add(id);
                                 getLogger().Info("upload file info success: " + fp);
                             }
                         }
@@ -104,9 +104,9 @@ namespace HCCAPI.Modules
                             getLogger().Error("Can not upload to db...", e);
                         }
                     }
-                    Response r2 = JsonConvert.SerializeObject(new { status = "ok", data = fileInfoIDFailed });
-                    r2.ContentType = "application/json; charset=utf-8";
-                    return r2;
+                    Response response = JsonConvert.SerializeObject(new { status = "ok", data = fileInfoIDSucceed });
+                    response.ContentType = "application/json; charset=utf-8";
+                    return response;
                 }
                 catch(Exception e)
                 {

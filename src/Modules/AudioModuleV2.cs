@@ -71,9 +71,9 @@ namespace HCCAPI.Modules
                 
                 try
                 {
-                    string j = Request.Body.AsString();
-                    List<Dictionary<string, string>> audiofiles = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(j);
-                    List<string> fileInfoIDFailed = new List<string>();
+                    string rawbody = Request.Body.AsString();
+                    List<Dictionary<string, string>> audiofiles = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(rawbody);
+                    List<string> fileInfoIDs = new List<string>();
                     foreach (Dictionary<string, string> audiofile in audiofiles)
                     {
                         try
@@ -95,11 +95,11 @@ namespace HCCAPI.Modules
                             DateTime recordDT = DateTime.ParseExact(ymdhms, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture);
                             getLogger().Info(string.Format("record_time: {0}", recordDT));
 
-                            bool r = CoreEntMgr.DS1022.uploadLatestAudioV2(fp, fn, fs, 
+                            bool stored = CoreEntMgr.DS1022.uploadLatestAudioV2(fp, fn, fs, 
                                 recordDT, int.Parse(date), int.Parse(time), lno, dno, sdt);
-                            if (r == true)
+                            if (stored == true)
                             {                                
-                                fileInfoIDFailed.Add(id);
+                                fileInfoIDs.Add(id);
                                 getLogger().Info("upload file info success: " + fp);
                             }
                         }
@@ -108,13 +108,13 @@ namespace HCCAPI.Modules
                             int date = DictUtils.getInt(audiofile, "date", -1);
                             int time = DictUtils.getInt(audiofile, "time", -1);
                             string idf = string.Format("{0} {1}", date, time);
-                            fileInfoIDFailed.Add(idf);
+                            fileInfoIDs.Add(idf);
                             getLogger().Error("Can not upload to db...", e);
                         }
                     }
-                    Response r2 = JsonConvert.SerializeObject(new { status = "ok", data = fileInfoIDFailed });
-                    r2.ContentType = "application/json; charset=utf-8";
-                    return r2;
+                    Response response = JsonConvert.SerializeObject(new { status = "ok", data = fileInfoIDs });
+                    response.ContentType = "application/json; charset=utf-8";
+                    return response;
                 }
                 catch(Exception e)
                 {
@@ -148,8 +148,8 @@ namespace HCCAPI.Modules
 
                 try
                 {
-                    string j = Request.Body.AsString();
-                    List<Dictionary<string, string>> audiofiles = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(j);
+                    string rawbody = Request.Body.AsString();
+                    List<Dictionary<string, string>> audiofiles = JsonConvert.DeserializeObject<List<Dictionary<string, string>>>(rawbody);
                     List<string> fileInfoIDSucceed = new List<string>();
                     foreach (Dictionary<string, string> audiofile in audiofiles)
                     {
@@ -173,11 +173,11 @@ namespace HCCAPI.Modules
                             DateTime recordDT = DateTime.ParseExact(ymdhms, "yyyyMMdd HHmmss", CultureInfo.InvariantCulture);
                             getLogger().Info(string.Format("record_time: {0}", recordDT));
 
-                            bool r = CoreEntMgr.DS1022.request_addAudioInfo_andBinding(
+                            bool stored = CoreEntMgr.DS1022.request_addAudioInfo_andBinding(
                                 reqid
                                 , fp, fn, fs,
                                 recordDT, int.Parse(date), int.Parse(time), lno, dno, sdt);
-                            if (r == true)
+                            if (stored == true)
                             {
                                 fileInfoIDSucceed.Add(id);
                                 getLogger().Info("upload audio info and bind to request [" + reqid + "] success: " + fp);
@@ -191,9 +191,9 @@ namespace HCCAPI.Modules
                             getLogger().Error("Can not upload <" + JsonConvert.SerializeObject(audiofile) + "> to db...", e);
                         }
                     }
-                    Response r2 = JsonConvert.SerializeObject(new { status = "ok", data = fileInfoIDSucceed });
-                    r2.ContentType = "application/json; charset=utf-8";
-                    return r2;
+                    Response response = JsonConvert.SerializeObject(new { status = "ok", data = fileInfoIDSucceed });
+                    response.ContentType = "application/json; charset=utf-8";
+                    return response;
                 }
                 catch (Exception e)
                 {
@@ -235,9 +235,9 @@ namespace HCCAPI.Modules
                     {
                         files = new List<Dictionary<string, string>>();
                     }
-                    Response r2 = JsonConvert.SerializeObject(new { status = "ok", data = files });
-                    r2.ContentType = "application/json; charset=utf-8";
-                    return r2;
+                    Response response = JsonConvert.SerializeObject(new { status = "ok", data = files });
+                    response.ContentType = "application/json; charset=utf-8";
+                    return response;
                     
                 }
                 catch (Exception e)
