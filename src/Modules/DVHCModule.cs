@@ -25,7 +25,7 @@ namespace HCCAPI.Modules
                 {
                     var decodedData = JsonConvert.DeserializeObject<System.Collections.Generic.Dictionary<string, string>>(data);
                     AppApiManager.setupAppApikey(CONNSTR, appid, decodedData["apikey"]);
-                    return new d<int>(1);
+                    return new DataResult<int>(1);
                 }
                 catch(Exception)
                 {

@@ -309,7 +309,7 @@ namespace HCCAPI.Modules
                     if (apikey == BaseModule.APPAPI_APIKEY)
                     {
                         int returnCode = CoreEntMgr.requests_uploadAudio(hotlineid, filepath, filename, uploader_id, filesize);
-                        Response response = JsonConvert.SerializeObject(new d<int>(returnCode));
+                        Response response = JsonConvert.SerializeObject(new DataResult<int>(returnCode));
                         response.ContentType = "application/json; charset=utf-8";
                         return response;
 
@@ -353,7 +353,7 @@ namespace HCCAPI.Modules
 
 
                         List<Dictionary<string, object>> requests = CoreEntMgr.requests_getList_Overdue(capdo);
-                        Response response = JsonConvert.SerializeObject(new d<List<Dictionary<string, object>>>(requests));
+                        Response response = JsonConvert.SerializeObject(new DataResult<List<Dictionary<string, object>>>(requests));
                         response.ContentType = "application/json; charset=utf-8";
                         return response;
 
@@ -397,7 +397,7 @@ namespace HCCAPI.Modules
                     if (apikey == BaseModule.APPAPI_APIKEY )
                     {
                         List<Dictionary<string, object>> requests = CoreEntMgr.requests_getList_Overdue(capdo);
-                        Response response = JsonConvert.SerializeObject(new d<List<Dictionary<string, object>>>(requests));
+                        Response response = JsonConvert.SerializeObject(new DataResult<List<Dictionary<string, object>>>(requests));
                         response.ContentType = "application/json; charset=utf-8";
                         return response;
 

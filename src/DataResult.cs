@@ -1,11 +1,11 @@
 namespace HCCAPI
 {
-    public class d<T>
+    public class DataResult<T>
     {
         public string status = "ok";
         public T data;
 
-        public d(T data)
+        public DataResult(T data)
         {
             this.data = data;
         }
