@@ -93,7 +93,7 @@ namespace HCCAPI.Modules
 
                             bool stored = CoreEntMgr.DS1022.uploadLatestAudio(fp, fn, fs, 
                                 recordDT, lno, dno, sdt);
-                            if (stored == true)
+                            if (stored)
                             {                                
                                 fileInfoIDSucceed.Add(id);
                                 getLogger().Info("upload file info success: " + fp);

@@ -97,7 +97,7 @@ namespace HCCAPI.Modules
 
                             bool stored = CoreEntMgr.DS1022.uploadLatestAudioV2(fp, fn, fs, 
                                 recordDT, int.Parse(date), int.Parse(time), lno, dno, sdt);
-                            if (stored == true)
+                            if (stored)
                             {                                
                                 fileInfoIDs.Add(id);
                                 getLogger().Info("upload file info success: " + fp);
@@ -177,7 +177,7 @@ namespace HCCAPI.Modules
                                 reqid
                                 , fp, fn, fs,
                                 recordDT, int.Parse(date), int.Parse(time), lno, dno, sdt);
-                            if (stored == true)
+                            if (stored)
                             {
                                 fileInfoIDSucceed.Add(id);
                                 getLogger().Info("upload audio info and bind to request [" + reqid + "] success: " + fp);
@@ -185,9 +185,6 @@ namespace HCCAPI.Modules
                         }
                         catch (Exception e)
                         {
-                            int date = DictUtils.getInt(audiofile, "date", -1);
-                            int time = DictUtils.getInt(audiofile, "time", -1);
-
                             getLogger().Error("Can not upload <" + JsonConvert.SerializeObject(audiofile) + "> to db...", e);
                         }
                     }

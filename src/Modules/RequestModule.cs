@@ -392,7 +392,6 @@ namespace HCCAPI.Modules
                     Dictionary<string, string> bodyinfo = JsonConvert.DeserializeObject<Dictionary<string, string>>(rawbody);
                     string apikey = bodyinfo["apikey"];
                     string reqUserid = bodyinfo["user_id"];
-                    int oUserid = DictUtils.getInt(bodyinfo, "user_id", -1);
                     getLogger().Info("   user_id " + reqUserid);
                     if (apikey == BaseModule.APPAPI_APIKEY )
                     {

@@ -27,7 +27,7 @@ namespace HCCAPI.Modules
                     if (hi.apikey == APPAPI_APIKEY)
                     {
                         String ssendSMS = ((Request.Headers["sendSMS"].FirstOrDefault()) ?? "").Trim().ToLower();
-                        Boolean sendSMS = ssendSMS == "true" ? true : false;
+                        Boolean sendSMS = ssendSMS == "true";
                         String snewpass = ((Request.Headers["newpass"].FirstOrDefault()) ?? "").Trim();
                         if (snewpass == "")
                         {
