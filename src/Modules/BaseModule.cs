@@ -149,7 +149,7 @@ namespace HCCAPI.Modules
             Get["dev/ver"] = x =>
             {
                 getLogger().Info("dev/ver from client " + Request.UserHostAddress);
-                return "1.0.0";
+                return Defs.VERSION_NUMBER;
             };
 
             Get["dev/nobi"] = x =>
